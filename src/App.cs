@@ -169,10 +169,10 @@ internal static class Program
             if (onlineTest)
             {
                 string directory = WorkshopSite.ProbeDirectory;
-                // BaseDirectory normally ends with a backslash, while GetDirectoryName returns no
-                // trailing separator. The trim is needed for the two paths to compare equal, and
+                // BaseDirectory normally ends with the directory separator, while GetDirectoryName
+                // returns no trailing separator. The trim is needed for the two paths to compare equal, and
                 // together with the name pattern it limits deletion to the generated probe folder.
-                if (Path.GetDirectoryName(directory) == AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\') &&
+                if (Path.GetDirectoryName(directory) == AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) &&
                     Regex.IsMatch(Path.GetFileName(directory), @"^OnlineTestProfile-[a-f0-9]{32}$"))
                 {
                     // The loop makes at most 30 tries with a 150 ms wait before each, about 4.5
