@@ -64,8 +64,8 @@ public class WorkshopTests
     }
 
     /// <summary>
-    /// One UI thread for every window, as in the program: Mono's WinForms posts every await's
-    /// continuation to the first thread that ran a message loop.
+    /// One UI thread for every window, as in the program. Under Mono, a window on a second UI
+    /// thread was seen never to get its await continuations, and so to hang while it opened.
     /// </summary>
     static readonly BlockingCollection<Action> Interface = new Func<BlockingCollection<Action>>(() => {
         var work = new BlockingCollection<Action>();
