@@ -275,10 +275,10 @@ internal static class Program
             {
                 throw new Exception("Online test isolation failed.");
             }
-            if (!WorkshopSite.MainPage("https://workshop.example/app") || !WorkshopSite.MainPage("https://workshop.example/app?mode=register") ||
+            if (!WorkshopSite.MainPage(WorkshopSite.Home) || !WorkshopSite.MainPage(WorkshopSite.Home + "?mode=register") ||
                 !WorkshopSite.Frame(origin + "/api/files/O_test-42/preview?inline=1")
                 || !WorkshopSite.Download("blob:" + origin + "/1") || !WorkshopSite.Download(origin + "/download/windows") || WorkshopSite.MainPage(origin + "/api/files/O1/preview?inline=1")
-                || WorkshopSite.Frame("https://workshop.example/app"))
+                || WorkshopSite.Frame(WorkshopSite.Home))
             {
                 throw new Exception("Unexpected navigation policy.");
             }

@@ -86,7 +86,7 @@ sealed class Device
     static string Request(string route, string body, Device signedBy = null)
     {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        var req = (HttpWebRequest)WebRequest.Create("https://workshop.example/api/desktop/" + route);
+        var req = (HttpWebRequest)WebRequest.Create("https://" + WorkshopSite.Domain + "/api/desktop/" + route);
         req.ServicePoint.Expect100Continue = false;
         req.AllowAutoRedirect = false;
         req.Timeout = 16000;
@@ -207,7 +207,7 @@ sealed class Device
         Uri uri;
         // Only https requests to workshop.example on port 443 get signed; other requests pass
         // through untouched.
-        if (!Uri.TryCreate(request.Uri, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != "workshop.example" || uri.Port != 443) return;
+        if (!Uri.TryCreate(request.Uri, UriKind.Absolute, out uri) || uri.Scheme != "https" || uri.Host != WorkshopSite.Domain || uri.Port != 443) return;
         var path = uri.AbsolutePath;
         // Accepts exactly /app or /app.html, or paths under /api/ or /previews/; "/app/" does not
         // match.

@@ -56,14 +56,14 @@ internal sealed class WorkshopWindow : Form
     /// </summary>
     private float scale = 1f;
     private int Px(int value) { return (int)Math.Round(value * scale); }
-    public WorkshopWindow(string url = "https://workshop.example/app", CoreWebView2Environment shared = null, bool test = false)
+    public WorkshopWindow(string url = WorkshopSite.Home, CoreWebView2Environment shared = null, bool test = false)
     {
         startUrl = url; sharedEnvironment = shared; testMode = test;
         // Automatic scaling is off because every size below is passed through Px by hand.
         AutoScaleMode = AutoScaleMode.None;
         using (Graphics measure = CreateGraphics()) scale = measure.DpiX / 96.0f;
         Font = new Font("Microsoft YaHei UI", 9.25f);
-        Text = "taldevel  ·  客户工作台  " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+        Text = WorkshopSite.Brand + "  ·  客户工作台  " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         StartPosition = FormStartPosition.CenterScreen;
         Size workSize = Screen.PrimaryScreen.WorkingArea.Size;
@@ -75,7 +75,7 @@ internal sealed class WorkshopWindow : Form
         bar.Dock = DockStyle.Top; bar.AutoSize = false; bar.Height = Px(48); bar.Font = Font;
         bar.BackColor = Color.White; bar.GripStyle = ToolStripGripStyle.Hidden; bar.RenderMode = ToolStripRenderMode.System;
         bar.Padding = new Padding(Px(14), Px(6), Px(14), Px(6)); bar.ImageScalingSize = new Size(Px(18), Px(18));
-        ToolStripLabel title = new ToolStripLabel("taldevel", Icon.ToBitmap());
+        ToolStripLabel title = new ToolStripLabel(WorkshopSite.Brand, Icon.ToBitmap());
         title.Font = new Font(Font, FontStyle.Bold); title.ForeColor = Color.FromArgb(53, 49, 103);
         title.Margin = new Padding(0, 0, Px(16), 0); bar.Items.Add(title);
         bar.Items.Add(new ToolStripSeparator());
@@ -117,7 +117,7 @@ internal sealed class WorkshopWindow : Form
         FormClosing += delegate(object s, FormClosingEventArgs e) {
             // Only a close started by the user can be cancelled by the prompt. A programmatic
             // Close, as in test mode, skips it.
-            if (activeDownloads > 0 && e.CloseReason == CloseReason.UserClosing && MessageBox.Show("仍有文件在下载。现在退出可能中断下载，确定退出吗？", "taldevel", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
+            if (activeDownloads > 0 && e.CloseReason == CloseReason.UserClosing && MessageBox.Show("仍有文件在下载。现在退出可能中断下载，确定退出吗？", WorkshopSite.Brand, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; return; }
             // Once set, every async continuation and browser event handler returns early, so
             // nothing touches controls that are being disposed.
             closing = true;
@@ -236,7 +236,7 @@ internal sealed class WorkshopWindow : Form
                 if (closing || needsReset || !ReferenceEquals(current, core)) return;
                 // A cancelled navigation, such as one cancelled in NavigationStarting, is not
                 // treated as a connection failure.
-                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) { status.Text = "workshop.example"; return; }
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) { status.Text = WorkshopSite.Domain; return; }
                 if (!e.IsSuccess || e.HttpStatusCode >= 400) {
                     // Any error status whose enum name contains "Certificate" is treated as a
                     // certificate problem and gets the clock-and-certificate advice.
@@ -244,7 +244,7 @@ internal sealed class WorkshopWindow : Form
                     Message(certificate ? "无法验证站点证书" : "暂时无法打开工作台", certificate ? "连接已阻止。请检查系统时间，或请管理员检查站点证书。" : "请检查网络或稍后重试。  " + (e.HttpStatusCode >= 400 ? "HTTP " + e.HttpStatusCode : e.WebErrorStatus.ToString()), true);
                     return;
                 }
-                if (current.Source.StartsWith("https://workshop.example/app", StringComparison.Ordinal)) {
+                if (current.Source.StartsWith(WorkshopSite.Home, StringComparison.Ordinal)) {
                     bool rejected;
                     // ExecuteScriptAsync returns JSON, so a true result arrives as the string
                     // "true". A script error counts as not rejected.
@@ -256,7 +256,7 @@ internal sealed class WorkshopWindow : Form
                     // the device instead of just reloading the page.
                     if (rejected) { needsReset = true; Message("安装凭证未通过验证", "请同步 Windows 系统时间后点「重新连接」。若仍然失败，请核对官网最新版本或联系工坊客服。", true); return; }
                 }
-                status.Text = "workshop.example"; overlay.Visible = false; browser.Visible = true; browser.BringToFront(); browser.Focus(); UpdateButtons();
+                status.Text = WorkshopSite.Domain; overlay.Visible = false; browser.Visible = true; browser.BringToFront(); browser.Focus(); UpdateButtons();
             };
             core.ProcessFailed += delegate(object s, CoreWebView2ProcessFailedEventArgs e) {
                 if (closing || !ReferenceEquals(current, core)) return;
@@ -328,13 +328,13 @@ internal sealed class WorkshopWindow : Form
                     document.querySelector('#access button[type=submit]') &&
                     Array.from(document.images).some(i=>new URL(i.src).pathname==='/logo.svg' && i.naturalWidth>0) &&
                     Array.from(document.querySelectorAll('link[rel=stylesheet]')).some(i=>new URL(i.href).pathname==='/app.css' && i.sheet)");
-            core.Navigate("https://workshop.example/app?mode=register");
+            core.Navigate(WorkshopSite.Home + "?mode=register");
             await WaitForPage("registration and policy links", @"location.search==='?mode=register' &&
                     document.querySelector('form[data-form=register] #consent') &&
                     document.querySelector('a[href=""/terms""][target=""_blank""]') &&
                     document.querySelector('a[href=""/privacy""][target=""_blank""]')");
             foreach (string path in new[] { "/terms", "/privacy" }) {
-                core.Navigate("https://workshop.example" + path);
+                core.Navigate("https://" + WorkshopSite.Domain + path);
                 await WaitForPage(path, "location.pathname==='" + path + "' && document.querySelector('h1') && document.body.innerText.length>100");
             }
             Console.WriteLine("PASS isolated WebView2 read-only check. No accounts or submissions.");
@@ -350,7 +350,7 @@ internal sealed class WorkshopWindow : Form
     }
     private void GoBack() { if (back.Enabled) core.GoBack(); }
     private void GoForward() { if (forward.Enabled) core.GoForward(); }
-    private void ToHome() { if (home.Enabled) core.Navigate("https://workshop.example/app"); }
+    private void ToHome() { if (home.Enabled) core.Navigate(WorkshopSite.Home); }
     /// <summary>
     /// async void because the toolbar, the retry button and the shortcuts call it as a plain
     /// Action.
