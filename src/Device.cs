@@ -31,7 +31,7 @@ sealed class Device
     /// Passed as entropy to both ProtectedData.Protect and Unprotect; the two must match or
     /// decryption fails and Connect activates again.
     /// </summary>
-    static readonly byte[] Scope = Encoding.UTF8.GetBytes("desktop-win-1@workshop.example");
+    static readonly byte[] Entropy = Encoding.UTF8.GetBytes("desktop-win-1@workshop.example");
     static readonly string FileName = Path.Combine(Path.GetDirectoryName(WorkshopSite.Profile), "device.bin");
     /// <summary>
     /// Last device that passed Verify or activation; shared callers get it back without a new
@@ -163,7 +163,7 @@ sealed class Device
             {
                 try
                 {
-                    var raw = ProtectedData.Unprotect(File.ReadAllBytes(FileName), Scope, DataProtectionScope.CurrentUser);
+                    var raw = ProtectedData.Unprotect(File.ReadAllBytes(FileName), Entropy, DataProtectionScope.CurrentUser);
                     candidate = new Device(Encoding.ASCII.GetString(raw));
                 }
                 catch (CryptographicException) { }
@@ -182,7 +182,7 @@ sealed class Device
             if (!ephemeral)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FileName));
-                var encrypted = ProtectedData.Protect(Encoding.ASCII.GetBytes(value), Scope, DataProtectionScope.CurrentUser);
+                var encrypted = ProtectedData.Protect(Encoding.ASCII.GetBytes(value), Entropy, DataProtectionScope.CurrentUser);
                 // The credential is written to a uniquely named file first, so the real file is
                 // swapped only after the write completes.
                 var temporary = FileName + "." + Guid.NewGuid().ToString("N") + ".tmp";

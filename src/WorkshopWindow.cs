@@ -316,8 +316,8 @@ internal sealed class WorkshopWindow : Form
     {
         // Independent 95-second limit for the whole check. When it fires, it sets TestResult to 6
         // and closes the window.
-        Timer watchdog = new Timer(); watchdog.Interval = 95000; EventHandler stopWatchdog = delegate { TestResult = 6; Close(); };
-        watchdog.Tick += stopWatchdog; watchdog.Start();
+        Timer watchdog = new Timer(); watchdog.Interval = 95000;
+        watchdog.Tick += delegate { TestResult = 6; Close(); }; watchdog.Start();
         try {
             // The pages are checked in a fixed order: login, registration with its policy links,
             // then each policy page. Each navigation waits for the previous check to pass.
