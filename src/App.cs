@@ -7,8 +7,6 @@
  * after an online-test run it removes the temporary test profile folder.
  */
 using System;
-using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;

@@ -14,7 +14,6 @@ using System.Net.Cache;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Microsoft.Web.WebView2.Core;
 
 sealed class Device
